@@ -57,7 +57,7 @@ public sealed class StaffsOfFracturingPlugin : BaseUnityPlugin
     private void OnDestroy()
     {
         PrefabManager.OnVanillaPrefabsAvailable -= RegisterContent;
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(ModGuid);
         if (Instance == this) Instance = null;
     }
 }

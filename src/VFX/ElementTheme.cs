@@ -1,0 +1,8 @@
+namespace StaffsOfFracturing.VFX;
+
+internal enum ElementTheme
+{
+    Lightning,
+    Poison,
+    Blood
+}
