@@ -113,7 +113,7 @@ namespace UnityEngine
             return component;
         }
 
-        internal Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
+        public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
