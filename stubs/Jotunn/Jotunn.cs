@@ -13,9 +13,7 @@ namespace Jotunn
     public static class Logger
     {
         private static readonly BepInEx.Logging.ManualLogSource Log = new BepInEx.Logging.ManualLogSource("Jotunn");
-        public static void LogInfo(object data) => Log.LogInfo(data);
         public static void LogWarning(object data) => Log.LogWarning(data);
-        public static void LogError(object data) => Log.LogError(data);
     }
 }
 

@@ -28,7 +28,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value; }
         public int GetInstanceID() => m_id;
-        public override string ToString() => name;
 
         public static implicit operator bool(Object o) => !(o is null) && !o.m_destroyed;
 
@@ -116,7 +115,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
 
         internal void UpdateActivation()
         {
@@ -422,9 +420,8 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random s_random = new System.Random();
+        private static readonly System.Random s_random = new System.Random();
 
-        public static void InitState(int seed) { s_random = new System.Random(seed); }
         public static float value => (float)s_random.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + value * (maxInclusive - minInclusive);
     }

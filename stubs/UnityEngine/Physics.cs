@@ -25,7 +25,7 @@ namespace UnityEngine
 
     public static class LayerMask
     {
-        private static readonly string[] Layers = { "Default", "", "", "", "Water", "UI", "", "", "", "character", "character_net", "character_ghost" };
+        private static readonly string[] Layers = { "Default", "", "", "", "", "", "", "", "", "character", "character_net", "character_ghost" };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Layers, layerName);
 

@@ -21,7 +21,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => m_userID.GetHashCode() ^ (int)m_id;
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => m_userID + ":" + m_id;
 }
 
 public class ZDO
@@ -47,7 +46,7 @@ public class ZDO
 
 public class ZNetView : MonoBehaviour
 {
-    public const long LocalPeer = 1, RemotePeer = 2;
+    private const long LocalPeer = 1, RemotePeer = 2;
     internal static readonly List<ZNetView> Instances = new List<ZNetView>();
     internal static ZDO s_handedZdo;
     private ZDO m_zdo;
