@@ -114,7 +114,7 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.CollectInChildren<T>(includeInactive);
 
         internal void UpdateActivation()
         {
@@ -150,8 +150,8 @@ namespace UnityEngine
         public Transform transform => Owner.transform;
         public override string name { get => Owner.name; set => Owner.name = value; }
         public T GetComponent<T>() => Owner.GetComponent<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.CollectInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => transform.FindInParent<T>();
 
         internal void DestroyComponent(bool withObject = false)
         {

@@ -79,7 +79,7 @@ namespace UnityEngine
             return new Vector3(unscaled.x / localScale.x, unscaled.y / localScale.y, unscaled.z / localScale.z);
         }
 
-        internal T[] GetComponentsInChildren<T>(bool includeInactive)
+        internal T[] CollectInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
             Collect(this, includeInactive, found);
@@ -93,7 +93,7 @@ namespace UnityEngine
             foreach (Transform child in node.Children) Collect(child, includeInactive, found);
         }
 
-        internal T GetComponentInParent<T>()
+        internal T FindInParent<T>()
         {
             for (Transform node = this; node != null; node = node.m_parent)
             {
