@@ -26,7 +26,7 @@ namespace UnityEngine
         [SerializeField] private MinMaxCurve m_VelocityX = 0f, m_VelocityY = 0f, m_VelocityZ = 0f;
         [SerializeField] private MinMaxCurve m_RotationX = 0f, m_RotationY = 0f, m_RotationZ = 0f;
         [SerializeField] private MinMaxGradient m_ColorOverLifetime = new MinMaxGradient(Color.white);
-        [SerializeField] private bool m_StartSize3D, m_StartRotation3D, m_Loop = true, m_PlayOnAwake = true, m_Prewarm;
+        [SerializeField] private bool m_StartSize3D = false, m_StartRotation3D, m_Loop = true, m_PlayOnAwake = true, m_Prewarm;
         [SerializeField] private bool m_EmissionEnabled = true, m_ShapeEnabled = true, m_ColorEnabled, m_VelocityEnabled;
         [SerializeField] private bool m_RotationEnabled, m_RotationSeparateAxes;
         [SerializeField] private float m_Duration = 5f, m_ShapeRadius = 1f;
