@@ -168,6 +168,10 @@ public class FiringTests
             Assert.Equal(56f, projectile.GetVelocity().magnitude, 3);
             Assert.Equal(1.6f, projectile.m_ttl);
         }
+        float prefabTrail = Jotunn.Managers.PrefabManager.Instance.GetPrefab("SOF_BloodShrapnel").GetComponentsInChildren<TrailRenderer>(true)[0].time;
+        TrailRenderer[] trails = seen.Select(shard => shard.GetComponentsInChildren<TrailRenderer>()[0]).ToArray();
+        EngineLoop.Step(0.02f);
+        Assert.All(trails, trail => Assert.Equal(prefabTrail / 2f, trail.time));
         for (int frame = 0; frame < 100; frame++) { EngineLoop.Step(0.02f); seen.UnionWith(World.Live("SOF_BloodShrapnel")); }
         Assert.Equal(5, seen.Count);
         HitData[] pierce = enemy.m_hits.Where(h => h.m_damage.m_pierce > 0f).ToArray();
