@@ -10,7 +10,6 @@ namespace UnityEngine
         public static float Abs(float value) => Math.Abs(value);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
         public static float Sqrt(float value) => (float)Math.Sqrt(value);
         public static float Sin(float value) => (float)Math.Sin(value);
         public static float Cos(float value) => (float)Math.Cos(value);
