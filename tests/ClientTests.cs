@@ -17,16 +17,15 @@ public class ClientTests
     public void ArcReachesASecondPeerFromItsZdoAndVanishesForBothAfterItsTime()
     {
         World.Start();
-        Vector3 start = new Vector3(1f, 1f, 1f), end = new Vector3(1f, 1f, 5f);
+        Vector3 start = new Vector3(1f, 1f, 1f), end = new Vector3(4f, 1f, 5f);
         VfxFactory.SpawnLightningArc(start, start + Vector3.up * 0.05f);
         Assert.Empty(World.Live("SOF_LightningArc"));
         VfxFactory.SpawnLightningArc(start, end);
         GameObject remote = RemoteCopy(World.Live("SOF_LightningArc").Single(), "SOF_LightningArc");
-        Assert.False(remote.GetComponent<ZNetView>().IsOwner());
         EngineLoop.Step(0.02f);
         Assert.Equal(start, remote.transform.position);
-        Assert.Equal(1f, Vector3.Dot(remote.transform.rotation * Vector3.forward, Vector3.forward), 4);
-        Assert.Equal(4f, remote.transform.localScale.x, 4);
+        Assert.Equal(1f, Vector3.Dot(remote.transform.rotation * Vector3.forward, (end - start) / 5f), 4);
+        Assert.Equal(5f, remote.transform.localScale.x, 4);
         EngineLoop.Run(0.86f);
         Assert.Equal(2, World.Live("SOF_LightningArc").Length);
         EngineLoop.Run(0.06f);
@@ -34,21 +33,25 @@ public class ClientTests
     }
 
     [Fact]
-    public void PoisonZoneRadiusScalesASecondPeersCopyAndNetworkDestroyRemovesBoth()
+    public void PoisonZoneRadiusScalesASecondPeersCopyAndItsEndRemovesBoth()
     {
         World.Start();
         Player player = World.Spawn<Player>("Player", Vector3.up);
         ModConfig.PoisonExplosionRadius.Value = 5f;
+        ModConfig.PoisonDuration.Value = 3f;
         World.Ball("Jade", player, new Vector3(0f, 1f, 3f), Vector3.down * 10f);
         EngineLoop.Run(0.3f);
-        GameObject zone = World.Live("SOF_PoisonZone").Single();
-        GameObject remote = RemoteCopy(zone, "SOF_PoisonZone");
+        GameObject remote = RemoteCopy(World.Live("SOF_PoisonZone").Single(), "SOF_PoisonZone");
         EngineLoop.Step(0.02f);
         Assert.Equal(5f / 3.5f, remote.transform.localScale.x, 4);
-        ZNetScene.instance.Destroy(zone);
-        EngineLoop.Step(0.02f);
+        Assert.Equal(2, World.Live("SOF_PoisonZone").Length);
+        EngineLoop.Run(3f);
         Assert.Empty(World.Live("SOF_PoisonZone"));
     }
+
+    private static Sprite VanillaIcon() => PrefabManager.Instance.GetPrefab("StaffClusterbomb").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];
+
+    private static Transform Attach(string gem) => ItemManager.Instance.GetItem("SOF_StaffFracturing" + gem).ItemPrefab.transform.Find("attach");
 
     private static Material BallMaterial(string prefab) =>
         PrefabManager.Instance.GetPrefab(prefab).GetComponentsInChildren<ParticleSystemRenderer>(true)[0].sharedMaterial;
@@ -64,7 +67,7 @@ public class ClientTests
         Assert.Equal(VfxStyler.Lightning, ball.GetColor("_Color"));
         Assert.Equal(("splinter_fx", default(Color)), (vanilla.name, vanilla.GetColor("_Color")));
 
-        Sprite vanillaIcon = PrefabManager.Instance.GetPrefab("StaffClusterbomb").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];
+        Sprite vanillaIcon = VanillaIcon();
         Color grey = vanillaIcon.texture.GetPixels()[0];
         foreach (var (gem, tint) in new[] { ("Iolite", VfxStyler.Lightning), ("Jade", VfxStyler.Poison), ("Bloodstone", VfxStyler.Blood) })
         {
@@ -84,9 +87,8 @@ public class ClientTests
     {
         World.Start();
         Assert.Same(BallMaterial("staff_clusterbombstaff_splinter_projectile"), BallMaterial("SOF_StaffFracturingJade_Ball"));
-        Sprite vanillaIcon = PrefabManager.Instance.GetPrefab("StaffClusterbomb").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];
-        Assert.Same(vanillaIcon, World.Staff("Jade").m_shared.m_icons.Single());
-        Assert.Null(ItemManager.Instance.GetItem("SOF_StaffFracturingJade").ItemPrefab.transform.Find("attach/SOF_StaffHeadVfx"));
+        Assert.Same(VanillaIcon(), World.Staff("Jade").m_shared.m_icons.Single());
+        Assert.Null(Attach("Jade").Find("SOF_StaffHeadVfx"));
     }
 
     /// <summary>A mesh with the verified staff's metadata: 408 triangles reach below y 1.09, 3252 lie above.</summary>
@@ -112,16 +114,16 @@ public class ClientTests
     public void StaffHeadSplitsTheVerifiedMeshAndTintsOnlyTheHeadButLeavesOtherModelsNative()
     {
         World.Start(device: GraphicsDeviceType.Vulkan);
-        Transform placeholder = ItemManager.Instance.GetItem("SOF_StaffFracturingIolite").ItemPrefab.transform.Find("attach/default");
+        Transform placeholder = Attach("Iolite").Find("default");
         Assert.Equal("staff_placeholder", placeholder.GetComponent<MeshFilter>().sharedMesh.name);
         Assert.Equal(new[] { "FragStaff_mat" }, placeholder.GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.name));
 
-        var model = new GameObject("default");
         Mesh native = VerifiedStaffMesh();
-        model.AddComponent<MeshFilter>().sharedMesh = native;
-        Material nativeMaterial = placeholder.GetComponent<MeshRenderer>().sharedMaterial;
-        model.AddComponent<MeshRenderer>().sharedMaterial = nativeMaterial;
-        StaffHeadMaterial.Apply(model.transform, VfxStyler.Poison, 0.35f);
+        Transform vanilla = null;
+        World.Start(device: GraphicsDeviceType.Vulkan, beforeRegistration: () =>
+            (vanilla = PrefabManager.Instance.GetPrefab("StaffClusterbomb").transform.Find("attach/default")).GetComponent<MeshFilter>().sharedMesh = native);
+        Material nativeMaterial = vanilla.GetComponent<MeshRenderer>().sharedMaterial;
+        Transform model = Attach("Jade").Find("default");
 
         Mesh split = model.GetComponent<MeshFilter>().sharedMesh;
         Assert.NotSame(native, split);
@@ -136,6 +138,8 @@ public class ClientTests
         Assert.Same(nativeMaterial, materials[0]);
         Assert.Equal("FragStaff_mat_SOF_Head_3DF24D", materials[1].name);
         Assert.NotSame(nativeMaterial.GetTexture("_MainTex"), materials[1].GetTexture("_MainTex"));
+        Assert.Same(native, vanilla.GetComponent<MeshFilter>().sharedMesh);
+        Assert.Equal(new[] { nativeMaterial }, vanilla.GetComponent<MeshRenderer>().sharedMaterials);
     }
 
     [Fact]

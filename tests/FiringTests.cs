@@ -157,7 +157,7 @@ public class FiringTests
         Character enemy = World.Spawn<Character>("Enemy", new Vector3(0f, 1f, 5f));
         Projectile ball = World.Ball("Bloodstone", player, new Vector3(0f, 1f, 3f), new Vector3(0f, 0f, 20f), quality: 3, floating: true);
         var seen = new HashSet<GameObject>();
-        while (seen.Count == 0) { EngineLoop.Step(0.02f); seen.UnionWith(World.Live("SOF_BloodShrapnel")); }
+        for (int frame = 0; frame < 50 && seen.Count == 0; frame++) { EngineLoop.Step(0.02f); seen.UnionWith(World.Live("SOF_BloodShrapnel")); }
 
         Assert.False(ball);
         Assert.Equal(new[] { 18f }, enemy.m_hits.Select(h => h.m_damage.m_blunt));

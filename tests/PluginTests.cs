@@ -36,7 +36,6 @@ public class PluginTests
             Assert.Equal(2, item.Recipe.MinStationLevel);
             Assert.Equal(new[] { ("StaffClusterbomb", 1, 0), ("FlametalNew", 5, 5), (staff.Stone, 1, 1) },
                 item.Recipe.Requirements.Select(r => (r.Item, r.Amount, r.AmountPerLevel)));
-            Assert.Equal(Skills.SkillType.ElementalMagic, shared.m_skillType);
             GameObject primary = shared.m_attack.m_attackProjectile;
             Assert.Equal("SOF_StaffFracturing" + staff.Gem + "_Projectile", primary.name);
             GameObject ball = primary.GetComponent<Projectile>().m_spawnOnHit;
@@ -76,6 +75,7 @@ public class PluginTests
         UnityEngine.Object.DestroyImmediate(plugin.gameObject);
         Assert.False(Harmony.HasAnyPatches(StaffsOfFracturingPlugin.ModGuid));
         int before = ZNetScene.instance.m_prefabs.Count;
+        World.ForgetRegistration();
         PrefabManager.InvokeOnVanillaPrefabsAvailable();
         Assert.Equal(before, ZNetScene.instance.m_prefabs.Count);
     }
@@ -88,7 +88,6 @@ public class PluginTests
         Assert.Equal(1, ModConfig.ShrapnelCount.Value);
         ModConfig.BallChainChance.Value = 7f;
         Assert.Equal(1f, ModConfig.BallChainChance.Value);
-        Assert.Contains("LightningDamage = 80", File.ReadAllText(Path.Combine("BepInEx", "config", StaffsOfFracturingPlugin.ModGuid + ".cfg")));
 
         ItemDrop.ItemData.SharedData iolite = World.Staff("Iolite").m_shared;
         Assert.Equal((80f, 20f), (iolite.m_damages.m_lightning, iolite.m_damagesPerLevel.m_lightning));

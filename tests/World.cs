@@ -18,8 +18,7 @@ internal static class World
         Action beforeRegistration = null)
     {
         EngineLoop.Reset();
-        // Registration runs once per process in the game; each test world registers anew.
-        typeof(ContentRegistry).GetField("registered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        ForgetRegistration();
         string directory = Path.Combine(Path.GetTempPath(), "sof-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(directory, "BepInEx", "config"));
         Directory.SetCurrentDirectory(directory);
@@ -31,6 +30,10 @@ internal static class World
         PrefabManager.InvokeOnVanillaPrefabsAvailable();
         return plugin;
     }
+
+    // Registration runs once per process in the game; each test world registers anew.
+    internal static void ForgetRegistration() =>
+        typeof(ContentRegistry).GetField("registered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 
     internal static ItemDrop.ItemData Staff(string gem, int quality = 1)
     {
