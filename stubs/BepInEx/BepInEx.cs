@@ -173,10 +173,8 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        /// <summary>Binding a key again returns the entry already bound to it.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (m_entries.FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntry<T> bound) return bound;
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = configDescription };
             T value = defaultValue;
             if (m_fromFile.TryGetValue((section, key), out string text))

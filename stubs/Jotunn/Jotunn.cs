@@ -44,7 +44,7 @@ namespace Jotunn.Managers
                 m_holder = new GameObject("JotunnPrefabs");
                 m_holder.SetActive(false);
             }
-            GameObject clone = UnityEngine.Object.Instantiate(source, m_holder.transform);
+            GameObject clone = UnityEngine.Object.Instantiate(source, m_holder.transform, false);
             clone.name = name;
             return clone;
         }
@@ -137,13 +137,11 @@ namespace Jotunn.Configs
             Item = item;
             Amount = amount;
             AmountPerLevel = amountPerLevel;
-            Recover = recover;
         }
 
         public string Item { get; }
         public int Amount { get; }
         public int AmountPerLevel { get; }
-        public bool Recover { get; }
     }
 
     public class ItemConfig
@@ -154,7 +152,7 @@ namespace Jotunn.Configs
         public string RepairStation { get; set; }
         public int MinStationLevel { get; set; }
         public int Amount { get; set; }
-        public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
+        public RequirementConfig[] Requirements { get; set; }
     }
 }
 
@@ -172,9 +170,9 @@ namespace Jotunn.Extensions
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
-    public enum AdminOnlyStrictness { IfOnServer, Always }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Patch }
+    public enum AdminOnlyStrictness { IfOnServer }
 
     /// <summary>A declaration only: no peer handshake exists here.</summary>
     [AttributeUsage(AttributeTargets.Class)]

@@ -7,10 +7,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null, Direct3D11, OpenGLCore, Vulkan }
-    public enum ShadowCastingMode { Off, On }
-    public enum LightProbeUsage { Off, BlendProbes }
-    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum GraphicsDeviceType { Null, Vulkan }
+    public enum ShadowCastingMode { Off }
+    public enum LightProbeUsage { Off }
+    public enum ReflectionProbeUsage { Off }
 }
 
 namespace UnityEngine
@@ -75,19 +75,19 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { }
+    public enum TextureWrapMode { }
+    public enum TextureFormat { RGBA32 }
 
     public class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
-        public int anisoLevel { get; set; } = 1;
+        public int anisoLevel { get; set; }
         public float mipMapBias { get; set; }
     }
 
@@ -123,11 +123,7 @@ namespace UnityEngine
         public int mipmapCount => m_mipChain ? (int)Math.Floor(Math.Log(Math.Max(width, height), 2)) + 1 : 1;
         public Color[] GetPixels() => (Color[])m_pixels.Clone();
 
-        public void SetPixels(Color[] colors)
-        {
-            if (colors.Length != m_pixels.Length) throw new ArgumentException("Pixel count does not match the texture size.");
-            m_pixels = (Color[])colors.Clone();
-        }
+        public void SetPixels(Color[] colors) => m_pixels = (Color[])colors.Clone();
 
         /// <summary>Uploads to the device, of which there is none: the pixels stay as they are.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
@@ -150,12 +146,12 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        [SerializeField] private bool m_Enabled = true;
+        [SerializeField] private bool m_Enabled;
         [SerializeField] private Material[] m_Materials = new Material[0];
-        [SerializeField] private ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
-        [SerializeField] private bool m_ReceiveShadows = true;
-        [SerializeField] private LightProbeUsage m_LightProbeUsage = LightProbeUsage.BlendProbes;
-        [SerializeField] private ReflectionProbeUsage m_ReflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
+        [SerializeField] private ShadowCastingMode m_CastShadows;
+        [SerializeField] private bool m_ReceiveShadows;
+        [SerializeField] private LightProbeUsage m_LightProbeUsage;
+        [SerializeField] private ReflectionProbeUsage m_ReflectionProbeUsage;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
@@ -184,23 +180,23 @@ namespace UnityEngine
         public float minVertexDistance { get => m_MinVertexDistance; set => m_MinVertexDistance = value; }
     }
 
-    public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile }
+    public enum LineAlignment { View }
+    public enum LineTextureMode { Stretch }
 
     public sealed class LineRenderer : Renderer
     {
-        [SerializeField] private Vector3[] m_Positions = new Vector3[2];
+        [SerializeField] private Vector3[] m_Positions;
 
-        [field: SerializeField] public bool useWorldSpace { get; set; } = true;
+        [field: SerializeField] public bool useWorldSpace { get; set; }
         [field: SerializeField] public bool loop { get; set; }
         [field: SerializeField] public LineAlignment alignment { get; set; }
         [field: SerializeField] public LineTextureMode textureMode { get; set; }
         [field: SerializeField] public int numCapVertices { get; set; }
         [field: SerializeField] public int numCornerVertices { get; set; }
-        [field: SerializeField] public Color startColor { get; set; } = Color.white;
-        [field: SerializeField] public Color endColor { get; set; } = Color.white;
-        [field: SerializeField] public float startWidth { get; set; } = 1f;
-        [field: SerializeField] public float endWidth { get; set; } = 1f;
+        [field: SerializeField] public Color startColor { get; set; }
+        [field: SerializeField] public Color endColor { get; set; }
+        [field: SerializeField] public float startWidth { get; set; }
+        [field: SerializeField] public float endWidth { get; set; }
 
         public int positionCount
         {
@@ -212,15 +208,15 @@ namespace UnityEngine
         public Vector3 GetPosition(int index) => m_Positions[index];
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point }
+    public enum LightShadows { None }
 
     public sealed class Light : Behaviour
     {
-        [SerializeField] private LightType m_Type = LightType.Point;
-        [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private float m_Intensity = 1f;
-        [SerializeField] private float m_Range = 10f;
+        [SerializeField] private LightType m_Type;
+        [SerializeField] private Color m_Color;
+        [SerializeField] private float m_Intensity;
+        [SerializeField] private float m_Range;
         [SerializeField] private LightShadows m_Shadows;
         public LightType type { get => m_Type; set => m_Type = value; }
         public Color color { get => m_Color; set => m_Color = value; }

@@ -8,12 +8,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
-    public enum VertexAttributeFormat { Float32, Float16, UNorm8 }
+    public enum VertexAttribute { Position }
+    public enum VertexAttributeFormat { Float32 }
     public enum IndexFormat { UInt16, UInt32 }
-
-    [Flags]
-    public enum MeshUpdateFlags { Default = 0, DontRecalculateBounds = 8 }
+    public enum MeshUpdateFlags { DontRecalculateBounds }
 
     public struct VertexAttributeDescriptor
     {
@@ -30,7 +28,7 @@ namespace UnityEngine.Rendering
             this.stream = stream;
         }
 
-        internal int Size => dimension * (format == VertexAttributeFormat.Float32 ? 4 : format == VertexAttributeFormat.Float16 ? 2 : 1);
+        internal int Size => dimension * 4;
     }
 
     public struct SubMeshDescriptor
@@ -52,7 +50,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Lines = 3 }
+    public enum MeshTopology { Triangles }
 
     public sealed class GraphicsBuffer : IDisposable
     {
@@ -74,10 +72,10 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        private VertexAttributeDescriptor[] m_layout = new VertexAttributeDescriptor[0];
-        private byte[][] m_streams = new byte[0][];
-        private byte[] m_indices = new byte[0];
-        private readonly List<SubMeshDescriptor> m_subMeshes = new List<SubMeshDescriptor> { new SubMeshDescriptor(0, 0) };
+        private VertexAttributeDescriptor[] m_layout;
+        private byte[][] m_streams;
+        private byte[] m_indices;
+        private readonly List<SubMeshDescriptor> m_subMeshes = new List<SubMeshDescriptor>();
 
         public int vertexCount { get; private set; }
         public IndexFormat indexFormat { get; private set; }
@@ -103,8 +101,8 @@ namespace UnityEngine
             get
             {
                 int stream = GetVertexAttributeStream(VertexAttribute.Position), offset = GetVertexAttributeOffset(VertexAttribute.Position);
-                int stride = stream < 0 ? 0 : GetVertexBufferStride(stream);
-                return Enumerable.Range(0, stream < 0 ? 0 : vertexCount).Select(i => new Vector3(
+                int stride = GetVertexBufferStride(stream);
+                return Enumerable.Range(0, vertexCount).Select(i => new Vector3(
                     BitConverter.ToSingle(m_streams[stream], i * stride + offset),
                     BitConverter.ToSingle(m_streams[stream], i * stride + offset + 4),
                     BitConverter.ToSingle(m_streams[stream], i * stride + offset + 8))).ToArray();
@@ -121,9 +119,8 @@ namespace UnityEngine
         {
             set
             {
-                SetIndexBufferParams(value.Length, vertexCount > ushort.MaxValue ? IndexFormat.UInt32 : IndexFormat.UInt16);
-                if (indexFormat == IndexFormat.UInt16) SetIndexBufferData(value.Select(i => (ushort)i).ToArray(), 0, 0, value.Length);
-                else SetIndexBufferData(value.Select(i => (uint)i).ToArray(), 0, 0, value.Length);
+                SetIndexBufferParams(value.Length, IndexFormat.UInt16);
+                SetIndexBufferData(value.Select(i => (ushort)i).ToArray(), 0, 0, value.Length, MeshUpdateFlags.DontRecalculateBounds);
                 subMeshCount = 1;
                 m_subMeshes[0] = new SubMeshDescriptor(0, value.Length) { vertexCount = vertexCount };
             }
@@ -135,7 +132,6 @@ namespace UnityEngine
         public void RecalculateBounds()
         {
             Vector3[] points = vertices;
-            if (points.Length == 0) { bounds = default; return; }
             var min = new Vector3(points.Min(p => p.x), points.Min(p => p.y), points.Min(p => p.z));
             var max = new Vector3(points.Max(p => p.x), points.Max(p => p.y), points.Max(p => p.z));
             bounds = new Bounds((min + max) * 0.5f, max - min);
@@ -168,19 +164,19 @@ namespace UnityEngine
 
         public SubMeshDescriptor GetSubMesh(int index) => m_subMeshes[index];
 
-        public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) =>
+        public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags) =>
             m_subMeshes[index] = desc;
 
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {
             this.vertexCount = vertexCount;
             m_layout = (VertexAttributeDescriptor[])attributes.Clone();
-            int streams = m_layout.Length == 0 ? 0 : m_layout.Max(d => d.stream) + 1;
+            int streams = m_layout.Max(d => d.stream) + 1;
             m_streams = Enumerable.Range(0, streams).Select(s => new byte[vertexCount * GetVertexBufferStride(s)]).ToArray();
         }
 
         public void SetVertexBufferData(byte[] data, int dataStart, int meshBufferStart, int count, int stream,
-            MeshUpdateFlags flags = MeshUpdateFlags.Default) =>
+            MeshUpdateFlags flags) =>
             Buffer.BlockCopy(data, dataStart, m_streams[stream], meshBufferStart, count);
 
         public void SetIndexBufferParams(int indexCount, IndexFormat format)
@@ -190,7 +186,7 @@ namespace UnityEngine
         }
 
         public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count,
-            MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
+            MeshUpdateFlags flags) where T : struct
         {
             int size = Marshal.SizeOf(typeof(T));
             Buffer.BlockCopy(data, dataStart * size, m_indices, meshBufferStart * size, count * size);

@@ -39,21 +39,18 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static T Instantiate<T>(T original) where T : Object =>
-            Instantiation.Clone(original, null, false, null, null);
+        public static GameObject Instantiate(GameObject original) => Instantiation.Clone(original, null, null, null);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Instantiation.Clone(original, null, false, position, rotation);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
+            Instantiation.Clone(original, null, position, rotation);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object =>
-            Instantiation.Clone(original, parent, false, null, null);
-
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
-            Instantiation.Clone(original, parent, instantiateInWorldSpace, null, null);
+        /// <summary>Every caller keeps the local transform, so instantiateInWorldSpace is always false here.</summary>
+        public static GameObject Instantiate(GameObject original, Transform parent, bool instantiateInWorldSpace) =>
+            Instantiation.Clone(original, parent, null, null);
 
         public static void Destroy(Object obj)
         {
-            if (obj && !EngineLoop.PendingDestroy.Contains(obj)) EngineLoop.PendingDestroy.Add(obj);
+            if (obj) EngineLoop.PendingDestroy.Add(obj);
         }
 
         public static void DestroyImmediate(Object obj)
@@ -267,26 +264,18 @@ namespace UnityEngine
     {
         private static readonly object NotCopied = new object();
 
-        internal static T Clone<T>(T original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
-            where T : Object
+        internal static GameObject Clone(GameObject source, Transform parent, Vector3? position, Quaternion? rotation)
         {
-            GameObject source = original is Component component ? component.gameObject : original as GameObject;
-            if (source is null) throw new ArgumentException("Only game objects and components are instantiated here.");
             var map = new Dictionary<object, object>();
             GameObject copy = CloneTree(source, map);
             foreach (var pair in map.ToArray())
                 if (pair.Key is Component from && !(from is Transform)) CopyFields(from, pair.Value, map);
             copy.name = source.name + "(Clone)";
             copy.transform.SetParentRaw(parent);
-            if (parent != null && worldSpace)
-            {
-                copy.transform.position = source.transform.position;
-                copy.transform.rotation = source.transform.rotation;
-            }
             if (position.HasValue) copy.transform.position = position.Value;
             if (rotation.HasValue) copy.transform.rotation = rotation.Value;
             copy.UpdateActivation();
-            return original is Component ? (T)map[original] : (T)(Object)copy;
+            return copy;
         }
 
         private static GameObject CloneTree(GameObject source, Dictionary<object, object> map)

@@ -5,37 +5,36 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemStopAction { None }
+    public enum ParticleSystemCullingMode { Pause }
+    public enum ParticleSystemScalingMode { Hierarchy }
+    public enum ParticleSystemShapeType { Sphere }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, Mesh }
+    public enum ParticleSystemRenderSpace { Local }
+    public enum ParticleSystemVertexStream { Position, Normal, Color, UV }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
-        [SerializeField] private MinMaxGradient m_StartColor = new MinMaxGradient(Color.white);
-        [SerializeField] private MinMaxCurve m_StartSize = 1f, m_StartSizeX = 1f, m_StartSizeY = 1f, m_StartSizeZ = 1f;
-        [SerializeField] private MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_GravityModifier = 0f;
-        [SerializeField] private MinMaxCurve m_StartRotationX = 0f, m_StartRotationY = 0f, m_StartRotationZ = 0f;
-        [SerializeField] private MinMaxCurve m_RateOverTime = 10f, m_RateOverDistance = 0f;
-        [SerializeField] private MinMaxCurve m_VelocityX = 0f, m_VelocityY = 0f, m_VelocityZ = 0f;
-        [SerializeField] private MinMaxCurve m_RotationX = 0f, m_RotationY = 0f, m_RotationZ = 0f;
-        [SerializeField] private MinMaxGradient m_ColorOverLifetime = new MinMaxGradient(Color.white);
-        [SerializeField] private bool m_StartSize3D = false, m_StartRotation3D, m_Loop = true, m_PlayOnAwake = true, m_Prewarm;
-        [SerializeField] private bool m_EmissionEnabled = true, m_ShapeEnabled = true, m_ColorEnabled, m_VelocityEnabled;
+        [SerializeField] private MinMaxGradient m_StartColor, m_ColorOverLifetime;
+        [SerializeField] private MinMaxCurve m_StartSize = 1f, m_StartSizeX, m_StartSizeY, m_StartSizeZ;
+        [SerializeField] private MinMaxCurve m_StartLifetime = 5f, m_StartSpeed, m_GravityModifier;
+        [SerializeField] private MinMaxCurve m_StartRotationX, m_StartRotationY, m_StartRotationZ;
+        [SerializeField] private MinMaxCurve m_RateOverTime = 10f, m_RateOverDistance;
+        [SerializeField] private MinMaxCurve m_VelocityY, m_VelocityZ;
+        [SerializeField] private MinMaxCurve m_RotationX, m_RotationY, m_RotationZ;
+        [SerializeField] private bool m_StartSize3D = false, m_StartRotation3D, m_Loop, m_PlayOnAwake, m_Prewarm;
+        [SerializeField] private bool m_EmissionEnabled, m_ShapeEnabled, m_ColorEnabled, m_VelocityEnabled;
         [SerializeField] private bool m_RotationEnabled, m_RotationSeparateAxes;
-        [SerializeField] private float m_Duration = 5f, m_ShapeRadius = 1f;
-        [SerializeField] private int m_MaxParticles = 1000;
+        [SerializeField] private float m_Duration, m_ShapeRadius;
+        [SerializeField] private int m_MaxParticles;
         [SerializeField] private ParticleSystemSimulationSpace m_SimulationSpace, m_VelocitySpace;
         [SerializeField] private ParticleSystemStopAction m_StopAction;
         [SerializeField] private ParticleSystemCullingMode m_CullingMode;
-        [SerializeField] private ParticleSystemScalingMode m_ScalingMode = ParticleSystemScalingMode.Local;
-        [SerializeField] private ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
+        [SerializeField] private ParticleSystemScalingMode m_ScalingMode;
+        [SerializeField] private ParticleSystemShapeType m_ShapeType;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -60,8 +59,8 @@ namespace UnityEngine
                 get => constantMax;
                 set
                 {
-                    if (constantMax == 0f) constantMin = constantMax = value;
-                    else { constantMin *= value / constantMax; constantMax = value; }
+                    constantMin *= value / constantMax;
+                    constantMax = value;
                 }
             }
         }
@@ -138,7 +137,6 @@ namespace UnityEngine
             internal VelocityOverLifetimeModule(ParticleSystem system) { s = system; }
             public bool enabled { get => s.m_VelocityEnabled; set => s.m_VelocityEnabled = value; }
             public ParticleSystemSimulationSpace space { get => s.m_VelocitySpace; set => s.m_VelocitySpace = value; }
-            public MinMaxCurve x { get => s.m_VelocityX; set => s.m_VelocityX = value; }
             public MinMaxCurve y { get => s.m_VelocityY; set => s.m_VelocityY = value; }
             public MinMaxCurve z { get => s.m_VelocityZ; set => s.m_VelocityZ = value; }
         }
@@ -163,8 +161,7 @@ namespace UnityEngine
         [field: SerializeField] public float cameraVelocityScale { get; set; }
         [field: SerializeField] public ParticleSystemRenderSpace alignment { get; set; }
         [field: SerializeField] public Mesh mesh { get; set; }
-        [field: SerializeField] private List<ParticleSystemVertexStream> activeVertexStreams { get; set; } =
-            new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Color };
+        [field: SerializeField] private List<ParticleSystemVertexStream> activeVertexStreams { get; set; }
 
         public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) =>
             activeVertexStreams = new List<ParticleSystemVertexStream>(streams);

@@ -4,28 +4,25 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Collide }
 
     public class Collider : Component
     {
-        [SerializeField] private bool m_Enabled = true;
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         internal virtual float Reach => 0f;
 
-        /// <summary>Enabled colliders on active objects.</summary>
-        internal static Collider[] Live() => Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToArray();
+        /// <summary>Colliders on active objects.</summary>
+        internal static Collider[] Live() => Object.FindObjectsOfType<Collider>();
     }
 
     public sealed class SphereCollider : Collider
     {
         [SerializeField] private float m_Radius = 0.5f;
-        public float radius { get => m_Radius; set => m_Radius = value; }
         internal override float Reach => m_Radius;
     }
 
     public static class LayerMask
     {
-        private static readonly string[] Layers = { "Default", "", "", "", "", "", "", "", "", "character", "character_net", "character_ghost" };
+        private static readonly string[] Layers = { "Default", "character", "character_net", "character_ghost" };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Layers, layerName);
 

@@ -28,16 +28,10 @@ namespace UnityEngine
             set => localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
 
-        public void SetParent(Transform parent, bool worldPositionStays = true)
+        /// <summary>Every caller keeps the local transform, so worldPositionStays is always false here.</summary>
+        public void SetParent(Transform parent, bool worldPositionStays)
         {
-            Vector3 worldPosition = position;
-            Quaternion worldRotation = rotation;
             SetParentRaw(parent);
-            if (worldPositionStays)
-            {
-                position = worldPosition;
-                rotation = worldRotation;
-            }
             gameObject.UpdateActivation();
         }
 

@@ -6,12 +6,12 @@ using UnityEngine;
 
 public class Skills
 {
-    public enum SkillType { None = 0, ElementalMagic = 9 }
+    public enum SkillType { None, ElementalMagic }
 }
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit }
+    public enum HitType { EnemyHit, PlayerHit }
 
     [Serializable]
     public struct DamageTypes
@@ -25,14 +25,14 @@ public class HitData
     public Vector3 m_point;
     public Vector3 m_dir;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
+    public float m_backstabBonus;
+    public float m_staggerMultiplier;
     public bool m_dodgeable;
     public bool m_blockable;
     public bool m_ranged;
     public Skills.SkillType m_skill;
     public float m_skillLevel;
-    public float m_skillRaiseAmount = 1f;
+    public float m_skillRaiseAmount;
     public HitType m_hitType;
     public ZDOID m_attacker;
 
@@ -75,7 +75,7 @@ public class Character : MonoBehaviour
     public enum Faction { Players, ForestMonsters }
 
     public Faction m_faction = Faction.ForestMonsters;
-    public float m_health = 100f;
+    public float m_health;
     /// <summary>Host: every hit taken, and the skill levels GetSkillLevel answers from.</summary>
     public readonly List<HitData> m_hits = new List<HitData>();
     public readonly Dictionary<Skills.SkillType, float> m_skillLevels = new Dictionary<Skills.SkillType, float>();

@@ -16,15 +16,15 @@ public class ItemDrop : MonoBehaviour
         [Serializable]
         public class SharedData
         {
-            public string m_name = string.Empty;
-            public string m_description = string.Empty;
-            public Sprite[] m_icons = new Sprite[0];
+            public string m_name;
+            public string m_description;
+            public Sprite[] m_icons;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public Attack m_attack = new Attack();
             public Skills.SkillType m_skillType;
             public StatusEffect m_attackStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
+            public float m_attackStatusEffectChance;
             public bool m_projectileToolTip;
         }
     }
@@ -34,7 +34,7 @@ public class ItemDrop : MonoBehaviour
 public class Attack
 {
     public GameObject m_attackProjectile;
-    public float m_projectileVel = 10f;
+    public float m_projectileVel;
 }
 
 [Serializable]
@@ -46,8 +46,8 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
-        public int m_variant = -1;
+        public bool m_enabled;
+        public int m_variant;
         public bool m_attach;
         public bool m_follow;
         public bool m_randomRotation;
@@ -63,7 +63,7 @@ public class EffectList
 /// <summary>With m_triggerOnAwake, the owner destroys the object through ZNetScene after m_timeout.</summary>
 public class TimedDestruction : MonoBehaviour
 {
-    public float m_timeout = 1f;
+    public float m_timeout;
     public bool m_triggerOnAwake;
     private float m_destroyAt = float.MaxValue;
 

@@ -17,10 +17,7 @@ public struct ZDOID : IEquatable<ZDOID>
     }
 
     public bool Equals(ZDOID other) => m_userID == other.m_userID && m_id == other.m_id;
-    public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => m_userID.GetHashCode() ^ (int)m_id;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
 }
 
 public class ZDO

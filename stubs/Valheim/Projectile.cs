@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public enum ProjectileType { Arrow, Magic, SplitShrapnelOnTtl = 0x10000 }
+public enum ProjectileType { SplitShrapnelOnTtl }
 
 public class Projectile : MonoBehaviour
 {
@@ -14,7 +14,7 @@ public class Projectile : MonoBehaviour
     public Action<Collider, Vector3, bool> m_onHit;
     public HitData.DamageTypes m_damage;
     public float m_aoe;
-    public float m_ttl = 4f;
+    public float m_ttl;
     public float m_gravity;
     public float m_drag;
     public float m_rayRadius;
@@ -23,12 +23,12 @@ public class Projectile : MonoBehaviour
     public bool m_onlyStopOnTerrain;
     public bool m_stayAfterHitStatic;
     public bool m_stayAfterHitDynamic;
-    public bool m_canHitWater = true;
+    public bool m_canHitWater;
     public bool m_respawnItemOnHit;
     public bool m_showBreakMessage;
     public GameObject m_spawnOnHit;
     public bool m_spawnOnTtl;
-    public int m_spawnCount = 1;
+    public int m_spawnCount;
     public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
     public int m_randomSpawnOnHitCount;
     public bool m_projectilesInheritHitData;
