@@ -166,8 +166,9 @@ internal static class VfxStyler
             }
 
             duplicate.SetPixels(pixels);
-            // No mipmaps are generated, and the texture stays readable.
-            duplicate.Apply(false, false);
+            // Mipmaps are rebuilt from the tinted pixels, so the icon is tinted at smaller sizes
+            // too, and the texture stays readable.
+            duplicate.Apply(true, false);
             duplicate.name = source.name + "_SOF_" + ColorUtility.ToHtmlStringRGB(tint);
 
             return Sprite.Create(
