@@ -37,7 +37,7 @@ public sealed class StaffsOfFracturingPlugin : BaseUnityPlugin
 
         // Content registration waits until vanilla prefabs are available.
         PrefabManager.OnVanillaPrefabsAvailable += RegisterContent;
-        Logger.LogInfo("Staffs of Fracturing 1.0.5 initialized; waiting for vanilla prefabs.");
+        Logger.LogInfo($"{ModName} {ModVersion} initialized; waiting for vanilla prefabs.");
     }
 
     private void RegisterContent()
