@@ -8,6 +8,7 @@ using StaffsOfFracturing.Configuration;
 using StaffsOfFracturing.Localization;
 using StaffsOfFracturing.Lightning;
 using StaffsOfFracturing.Poison;
+using StaffsOfFracturing.Utilities;
 using StaffsOfFracturing.VFX;
 using UnityEngine;
 
@@ -82,7 +83,7 @@ namespace StaffsOfFracturing.Items
                 };
                 SetDamage(shared, baseDamage, new HitData.DamageTypes
                 {
-                    m_lightning = ModConfig.LightningDamage.Value * 0.25f
+                    m_lightning = ModConfig.LightningDamage.Value * DamageUtility.QualityStep
                 });
             }
             if (jadeItem?.ItemDrop)
@@ -95,8 +96,8 @@ namespace StaffsOfFracturing.Items
                 };
                 SetDamage(shared, baseDamage, new HitData.DamageTypes
                 {
-                    m_blunt = ModConfig.PoisonBluntDamage.Value * 0.25f,
-                    m_poison = ModConfig.PoisonDamage.Value * 0.25f
+                    m_blunt = ModConfig.PoisonBluntDamage.Value * DamageUtility.QualityStep,
+                    m_poison = ModConfig.PoisonDamage.Value * DamageUtility.QualityStep
                 });
             }
             if (bloodstoneItem?.ItemDrop)
@@ -108,7 +109,7 @@ namespace StaffsOfFracturing.Items
                 };
                 SetDamage(shared, baseDamage, new HitData.DamageTypes
                 {
-                    m_blunt = ModConfig.BloodExplosionBluntDamage.Value * 0.25f
+                    m_blunt = ModConfig.BloodExplosionBluntDamage.Value * DamageUtility.QualityStep
                 });
             }
         }

@@ -9,7 +9,7 @@ namespace StaffsOfFracturing.Utilities;
 /// </summary>
 internal static class DamageUtility
 {
-    private const float QualityStep = 0.25f;
+    internal const float QualityStep = 0.25f;
     private static readonly Collider[] ColliderBuffer = new Collider[128];
 
     internal static float ScaleForQuality(float baseValue, int itemQuality)
