@@ -25,7 +25,7 @@ namespace StaffsOfFracturing.Items
         private const string VanillaSecondary = "staff_clusterbombstaff_splinter_projectile";
         private static bool registered;
         private static CustomItem ioliteItem, jadeItem, bloodstoneItem;
-        private static BepInEx.Logging.ManualLogSource Log
+        private static ManualLogSource Log
         { get { return Plugin.StaffsOfFracturingPlugin.Instance.ModLogger; } }
 
         internal static GameObject PoisonZonePrefab
@@ -326,7 +326,7 @@ namespace StaffsOfFracturing.Items
 
             internal static VanillaSnapshot Capture()
             {
-                ItemDrop vanilla = ContentRegistry.RequireComponent<ItemDrop>(ContentRegistry.RequiredPrefab(VanillaStaff));
+                ItemDrop vanilla = RequireComponent<ItemDrop>(RequiredPrefab(VanillaStaff));
                 Projectile primary = RequireComponent<Projectile>(RequiredPrefab(VanillaPrimary));
                 return new VanillaSnapshot(vanilla.m_itemData.m_shared, vanilla.m_itemData.m_shared.m_name,
                     vanilla.m_itemData.m_shared.m_damages.m_blunt, vanilla.m_itemData.m_shared.m_damages.m_fire,
@@ -336,7 +336,7 @@ namespace StaffsOfFracturing.Items
 
             internal void AssertUnchanged()
             {
-                ItemDrop vanilla = ContentRegistry.RequireComponent<ItemDrop>(ContentRegistry.RequiredPrefab(VanillaStaff));
+                ItemDrop vanilla = RequireComponent<ItemDrop>(RequiredPrefab(VanillaStaff));
                 Projectile primary = RequireComponent<Projectile>(RequiredPrefab(VanillaPrimary));
                 ItemDrop.ItemData.SharedData current = vanilla.m_itemData.m_shared;
                 // Shared data is compared by reference, so even an equal replacement object fails.
