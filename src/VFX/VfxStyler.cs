@@ -77,11 +77,9 @@ internal static class VfxStyler
         {
             foreach (ParticleSystem particles in root.GetComponentsInChildren<ParticleSystem>(true))
             {
-#pragma warning disable CS0618 // ParticleSystem.main returns a struct value; modifying it is intentional.
                 // Replaces any gradient the prefab had with one flat color.
                 var main = particles.main;
                 main.startColor = new ParticleSystem.MinMaxGradient(color);
-#pragma warning restore CS0618
             }
         }
 
@@ -192,14 +190,12 @@ internal static class VfxStyler
     {
         foreach (ParticleSystem particles in root.GetComponentsInChildren<ParticleSystem>(true))
         {
-#pragma warning disable CS0618 // Deliberate one-time editing of this particle system instance.
             var main = particles.main;
             main.startSizeMultiplier *= sizeMultiplier;
             main.startLifetimeMultiplier *= lifetimeMultiplier;
 
             var emission = particles.emission;
             emission.rateOverTimeMultiplier *= emissionMultiplier;
-#pragma warning restore CS0618
         }
     }
 
